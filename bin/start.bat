@@ -1,0 +1,1 @@
+kpagent.exe
