@@ -13,13 +13,16 @@ namespace KProxyAgent.Tests
 
         public ProgramTests()
         {
-            foreach (string dir in new[] { "bin" })
+            foreach (string dir in new[] { "bin", "service" })
             {
                 Directory.CreateDirectory(Path.Combine(m_strFolder, dir));
                 foreach (string file in Directory.GetFiles(Path.Combine(s_strRoot, dir)))
                     File.Copy(file, Path.Combine(m_strFolder, dir, Path.GetFileName(file)));
             }
         }
+
+        private string AgentLine => "output>>agent ran in " + m_strFolder;
+        private string ServiceFile => Path.Combine(m_strFolder, "services", "KProxyAgent");
 
         private string Run(params string[] args)
         {
@@ -41,7 +44,30 @@ namespace KProxyAgent.Tests
         [Fact]
         public void ServiceStartRunsOnlyTheAgent()
         {
-            Assert.Equal("output>>agent ran in " + m_strFolder + "\n\nerror>>(none)\nExitCode: 0\n", Run("service"));
+            Assert.Equal(AgentLine + "\n\nerror>>(none)\nExitCode: 0\n", Run("service"));
+        }
+
+        [Fact]
+        public void FirstStartRegistersTheServiceAndASecondReportsIt()
+        {
+            Assert.Contains(AgentLine, Run());
+            Assert.Contains("KProxyAgent.exe service", File.ReadAllText(ServiceFile));
+            string output = Run();
+            Assert.Contains("error>>service KProxyAgent exists already\n\nExitCode: 1\n", output);
+            Assert.Contains(AgentLine, output);
+        }
+
+        [Fact]
+        public void ClosedFlagRemovesTheServiceAndTheFlag()
+        {
+            string flag = Path.Combine(m_strFolder, "kpagent", "closed.lock");
+            Run();
+            Assert.True(File.Exists(ServiceFile));
+            Directory.CreateDirectory(Path.GetDirectoryName(flag));
+            File.Create(flag).Dispose();
+            Assert.Contains(AgentLine, Run("service"));
+            Assert.False(File.Exists(ServiceFile));
+            Assert.False(File.Exists(flag));
         }
     }
 }

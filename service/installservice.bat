@@ -1,0 +1,1 @@
+sc.exe create KProxyAgent binPath= "%CD%\KProxyAgent.exe service" start= auto
